@@ -84,16 +84,16 @@ namespace ZBackup {
 int schemaofs;
 string schemasql;
     /// <summary>
-    /// Returns the next batch split on "GO\r\n" lines; after the last batch schemaofs is -1 and
+    /// Returns the next batch split on "GO" lines; after the last batch schemaofs is -1 and
     /// every later call returns null.
     /// </summary>
     private string NextSql() {
       string sql = null;
       if (schemaofs >= 0) {
-        int ix = schemasql.IndexOf("GO\r\n", schemaofs, StringComparison.OrdinalIgnoreCase);
+        int ix = schemasql.IndexOf("GO" + Environment.NewLine, schemaofs, StringComparison.OrdinalIgnoreCase);
         if (ix >= 0) {
           sql = schemasql.Substring(schemaofs, ix-schemaofs);
-          schemaofs = ix + "GO\r\n".Length;
+          schemaofs = ix + ("GO" + Environment.NewLine).Length;
         } else {
           sql = schemasql.Substring(schemaofs);
           schemaofs = -1;

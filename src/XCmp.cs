@@ -29,7 +29,7 @@ namespace ZBackup
         public static void AddFile(string filename)
         {
             FileInfo fi = new FileInfo(filename);
-            if (fi.Length == 0)
+            if (!fi.Exists || fi.Length == 0)
                 fi.Delete();
             else
             {
@@ -49,7 +49,7 @@ namespace ZBackup
 
         static string PrefixStr(string s)
         {
-            return s.Substring(0, s.LastIndexOf('\\'));
+            return s.Substring(0, s.LastIndexOf(Path.DirectorySeparatorChar));
         } 
 
         static void DoCompress()
@@ -112,11 +112,13 @@ namespace ZBackup
                 }
                 else if (!stoprequest) Thread.Sleep(100);
             }
+            zipsem.Release();
             if (zthread != null) zthread.Join(60000);
         }
 
         public static void Done()
         {
+            if (cmpthread != null) WaitThread();
         }
 
 

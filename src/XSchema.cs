@@ -94,11 +94,11 @@ ORDER BY tname, name, cc.ORDINAL_POSITION";
                         String st = dr.GetString(2);
                         if (dr.GetInt32(1) == 0)
                         {
-                            /** remove last  ",\r\n" **/
+                            /** remove last "," before the line end **/
                             int len = s.Length;
                             if (len > 0)
                             {
-                                s[len - 3] = ')';
+                                s[len - 1 - Environment.NewLine.Length] = ')';
                                 s.AppendLine();
                             }
 
@@ -122,7 +122,7 @@ ORDER BY tname, name, cc.ORDINAL_POSITION";
                     }
                 }
                 if (s.Length > 0)
-                    s[s.Length - 3] = ')';
+                    s[s.Length - 1 - Environment.NewLine.Length] = ')';
                 s.AppendLine();
             }
 

@@ -16,11 +16,11 @@ namespace ZBackup
             string cmd = null;
             if (ofs >= 0)
             {
-                int e = sql.IndexOf("GO\r\n", ofs, StringComparison.OrdinalIgnoreCase);
+                int e = sql.IndexOf("GO" + Environment.NewLine, ofs, StringComparison.OrdinalIgnoreCase);
                 if (e >= 0)
                 {
                     cmd = sql.Substring(ofs, e - ofs);
-                    ofs = e + 4;
+                    ofs = e + 2 + Environment.NewLine.Length;
                 }
                 else
                 {
@@ -137,7 +137,7 @@ namespace ZBackup
             if (prm.Equals("COMMAND", StringComparison.OrdinalIgnoreCase))
             {
                 if (value.Equals("IN", StringComparison.OrdinalIgnoreCase)) Backup.Importing = 1;
-                else if (value.Equals("IN", StringComparison.OrdinalIgnoreCase)) Backup.Importing = 0;
+                else if (value.Equals("OUT", StringComparison.OrdinalIgnoreCase)) Backup.Importing = 0;
                 else if (value.Equals("COPY", StringComparison.OrdinalIgnoreCase)) Backup.Importing = 2;
             }
             else if (prm.Equals("LOGFILE", StringComparison.OrdinalIgnoreCase)) XBcp.prmlogfile = value;
