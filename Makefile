@@ -18,6 +18,6 @@ native:
 # Runs the tests against the SQL Server stand-in on port 1433, in a virtual display.
 test: all
 	mono $(SQLSERVER) 1433 & pid=$$!; sleep 2; \
-	xvfb-run -a dotnet test tests/ZBackup.Tests; rc=$$?; kill $$pid; exit $$rc
+	xvfb-run -a -s -noreset dotnet test tests/ZBackup.Tests; rc=$$?; kill $$pid; exit $$rc
 
 .PHONY: all native test
