@@ -112,6 +112,8 @@ DELETE FROM CUST WHERE ID = 2
 
         // FreeTDS has no default port for a server named without one: the Azure-mode run sets TDSPORT.
         string tdsport = null;
+        // What the last run wrote to the console.
+        string output;
 
         int Run(string job, params string[] args)
         {
@@ -119,13 +121,16 @@ DELETE FROM CUST WHERE ID = 2
             File.WriteAllText(jobfile, job);
             ProcessStartInfo psi = new ProcessStartInfo(Path.Combine(root, "zbackup"), "\"" + jobfile + "\" " + string.Join(" ", args.Select(a => "\"" + a + "\"")));
             psi.UseShellExecute = false;
+            psi.RedirectStandardOutput = true;
             psi.WorkingDirectory = dir;
             psi.EnvironmentVariables["ZBACKUP_STORAGE"] = Path.Combine(dir, "store");
             if (tdsport != null)
                 psi.EnvironmentVariables["TDSPORT"] = tdsport;
             using (Process p = Process.Start(psi))
             {
+                var read = p.StandardOutput.ReadToEndAsync();
                 Assert.True(p.WaitForExit(300000));
+                output = read.Result;
                 return p.ExitCode;
             }
         }
@@ -182,21 +187,33 @@ DELETE FROM CUST WHERE ID = 2
             Seed("xsrc");
             string files = Path.Combine(dir, "x");
             Exec("7zr", string.Format("e \"{0}\" \"-o{1}\" -y", Export("xsrc"), files));
-            string file = Path.Combine(dir, "xsrc.xbcp");
-            using (DeflateStream z = new DeflateStream(File.Create(file), CompressionMode.Compress))
-                foreach (string f in Directory.GetFiles(files).OrderBy(f => f.Contains("_SCHEMA") ? 0 : 1))
-                {
-                    byte[] name = Encoding.ASCII.GetBytes(Path.GetFileNameWithoutExtension(f));
-                    byte[] data = File.ReadAllBytes(f);
-                    z.WriteByte((byte)name.Length);
-                    z.Write(name, 0, name.Length);
-                    z.Write(BitConverter.GetBytes(data.Length), 0, 4);
-                    z.Write(data, 0, data.Length);
-                }
+            string file = Xbcp("xsrc", Directory.GetFiles(files).OrderBy(f => f.Contains("_SCHEMA") ? 0 : 1)
+                .Select(f => Tuple.Create(Path.GetFileNameWithoutExtension(f), File.ReadAllBytes(f))));
             NewDb("x");
             Assert.Equal(0, Run(Job("IN", server + ";x;sa;x", "FILE=" + file)));
             SameData("xsrc", "x");
             Assert.Equal(Schema("xsrc"), Schema("x"));
+
+            // An entry whose name leads out of the files folder is refused before anything is written.
+            file = Xbcp("evil", new[] { Tuple.Create("../EVIL", new byte[] { 1 }) });
+            Assert.Equal(1, Run(Job("IN", server + ";x;sa;x", "FILE=" + file)));
+            Assert.False(File.Exists(Path.Combine(dir, "EVIL.BCP")));
+        }
+
+        // The layout DeCompress reads: name length byte, name, 4-byte length, content; all Deflated.
+        string Xbcp(string name, IEnumerable<Tuple<string, byte[]>> entries)
+        {
+            string file = Path.Combine(dir, name + ".xbcp");
+            using (DeflateStream z = new DeflateStream(File.Create(file), CompressionMode.Compress))
+                foreach (var e in entries)
+                {
+                    byte[] n = Encoding.ASCII.GetBytes(e.Item1);
+                    z.WriteByte((byte)n.Length);
+                    z.Write(n, 0, n.Length);
+                    z.Write(BitConverter.GetBytes(e.Item2.Length), 0, 4);
+                    z.Write(e.Item2, 0, e.Item2.Length);
+                }
+            return file;
         }
 
         [Fact]
@@ -217,6 +234,9 @@ DELETE FROM CUST WHERE ID = 2
             Assert.Equal(Rows("cpsrc", "SELECT * FROM CUST"), Rows("cp", "SELECT * FROM CUST"));
             Assert.Empty(Rows("cp", "SELECT * FROM ORD"));
             Assert.DoesNotContain("Creating Constraints", File.ReadAllText(file + ".log"));
+
+            Assert.Equal(1, Run(job.Replace(";cp;", ";cpsrc;")));
+            Assert.Contains("Source and Destination Db's are equal", output);
         }
 
         [Fact]
