@@ -81,21 +81,7 @@ namespace ZBackup
         // The first line of an .xco file is "server;database;user;password", as SRCDB and DSTDB.
         public static void GetFromXCO(string file, bool destination)
         {
-            string[] a = File.ReadAllLines(file)[0].Split(';');
-            if (destination)
-            {
-                CpServer = a[0];
-                CpDatabase = a[1];
-                CpUser = a[2];
-                CpPassword = a[3];
-            }
-            else
-            {
-                ServerName = a[0];
-                DatabaseName = a[1];
-                User = a[2];
-                Password = a[3];
-            }
+            XScript.SetParam(destination ? "DSTDB" : "SRCDB", File.ReadAllLines(file)[0]);
         }
     }
 }

@@ -132,7 +132,7 @@ namespace ZBackup
             return r;
         }
 
-        private static void SetParam(string prm, string value)
+        internal static void SetParam(string prm, string value)
         {
             if (prm.Equals("COMMAND", StringComparison.OrdinalIgnoreCase))
             {
