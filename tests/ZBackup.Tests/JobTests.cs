@@ -153,6 +153,11 @@ DELETE FROM CUST WHERE ID = 2
             }
         }
 
+        static void Extract(string archive, string folder)
+        {
+            Exec("7zr", string.Format("e \"{0}\" \"-o{1}\" -y", archive, folder));
+        }
+
         [Fact]
         public void ExportPacksSchemaAndEachNonEmptyTable()
         {
@@ -186,7 +191,7 @@ DELETE FROM CUST WHERE ID = 2
         {
             Seed("xsrc");
             string files = Path.Combine(dir, "x");
-            Exec("7zr", string.Format("e \"{0}\" \"-o{1}\" -y", Export("xsrc"), files));
+            Extract(Export("xsrc"), files);
             string file = Xbcp("xsrc", Directory.GetFiles(files).OrderBy(f => f.Contains("_SCHEMA") ? 0 : 1)
                 .Select(f => Tuple.Create(Path.GetFileNameWithoutExtension(f), File.ReadAllBytes(f))));
             NewDb("x");
@@ -283,11 +288,11 @@ DELETE FROM CUST WHERE ID = 2
             string list = Exec("7zr", "l \"" + file + "\"");
             Assert.Contains("CUST.BCP", list);
             Assert.DoesNotContain("ORD.BCP", list);
-            Exec("7zr", string.Format("e \"{0}\" \"-o{1}\" -y", file, files + "c"));
+            Extract(file, files + "c");
             Assert.Contains("COLLATE", File.ReadAllText(Path.Combine(files + "c", "_SCHEMA.SQL")));
 
             // A foreign key that fails is logged and the ones after it are still made.
-            Exec("7zr", string.Format("e \"{0}\" \"-o{1}\" -y", Export("opt"), files));
+            Extract(Export("opt"), files);
             string schema = File.ReadAllText(Path.Combine(files, "_SCHEMA.SQL"));
             Assert.DoesNotContain("COLLATE", schema);
             int fk = schema.IndexOf("ALTER TABLE [ORD] ADD CONSTRAINT [FK_ORD_CUST]");
