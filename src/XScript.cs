@@ -84,6 +84,7 @@ namespace ZBackup
                         catch (Exception e)
                         {
                             XBcp.Log(string.Format("Exception: {0} \r\n{1}\r\n", e.Message, s));
+                            Environment.ExitCode = 1;
                             return false;
                         }
                     }
@@ -178,7 +179,7 @@ namespace ZBackup
 
         private static void CheckParam(string s)
         {
-            string[] p = s.Split(new char[] { '=' });
+            string[] p = s.Split(new char[] { '=' }, 2);
             SetParam(p[0], p.Length > 1 ? p[1] : null);
         }
 
@@ -186,7 +187,7 @@ namespace ZBackup
 
         private static void CheckSQLParam(string s)
         {
-            string[] p = s.Split(new char[] { '=' });
+            string[] p = s.Split(new char[] { '=' }, 2);
             if (SqlParams == null) SqlParams = new Dictionary<string, string>();
             SqlParams.Add(p[0], p[1]);
         }

@@ -261,7 +261,7 @@ DELETE FROM CUST WHERE ID = 2
             Assert.Equal(new[] { "50" }, Rows("st", "SELECT COUNT(*) FROM ORD"));
 
             Sql("stsrc", "DELETE FROM STAGES");
-            Run(job.Replace("***BEFORECON\n", "***BEFORECON\nINSERT INTO NOSUCH VALUES (1)\nGO\n"));
+            Assert.Equal(1, Run(job.Replace("***BEFORECON\n", "***BEFORECON\nINSERT INTO NOSUCH VALUES (1)\nGO\n")));
             Assert.Equal(new[] { "prepare ok" }, Rows("st", "SELECT * FROM STAGES"));
             string log = File.ReadAllText(file + ".log");
             Assert.Contains("Exception:", log);

@@ -11,8 +11,9 @@ namespace ZBackup.Tests
         public void JobFileParamsAndExportList()
         {
             string job = Path.GetTempFileName();
-            File.WriteAllText(job, "***SQLPARAMS\nMIN=5\n***EXPORT\nCUST\nO#ORD#SELECT * FROM ORD WHERE ID > {MIN}\n");
+            File.WriteAllText(job, "***PARAMS\nCREATEDB=CREATE DATABASE {0} (MAXSIZE = 2 GB)\n***SQLPARAMS\nMIN=5\n***EXPORT\nCUST\nO#ORD#SELECT * FROM ORD WHERE ID > {MIN}\n");
             XScript.InitScript(job);
+            Assert.Equal("CREATE DATABASE {0} (MAXSIZE = 2 GB)", XScript.CreateDB);
 
             Assert.Equal("WHERE A > 5 AND B = 5", XScript.GetSQLStr("WHERE A > {MIN} AND B = {MIN}"));
             Assert.Equal("WHERE A > {MAX}", XScript.GetSQLStr("WHERE A > {MAX}"));
