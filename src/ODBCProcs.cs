@@ -111,7 +111,7 @@ namespace ZBackup
     [DllImport("odbc32.dll", CharSet=CharSet.Ansi)]
     private static extern short SQLGetDiagRec(
       short handleType,
-      [MarshalAs(UnmanagedType.I4)] int statementHandle,
+      IntPtr statementHandle,
       short record,
       StringBuilder sqlState,
       out int nativeError,
@@ -190,7 +190,7 @@ namespace ZBackup
       string ret = "";
       if (isOK(ret_val = SQLGetDiagRec(
         SQL_HANDLE_DBC,
-        hDatabase.ToInt32(),
+        hDatabase,
         1,
         sqlState,
         out nativeError,
