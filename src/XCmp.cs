@@ -64,7 +64,8 @@ namespace ZBackup
             {
                 if (doCompress)
                 {
-                    Directory.Delete(arcfolder, true);
+                    if (Directory.GetFiles(arcfolder).Length == 0)
+                        Directory.Delete(arcfolder, true);
                     XBcp.Log(string.Format("{0} completed {1} KB\r\n", arcfile, size/1024));
                     if (zthread!=null)
                     {
@@ -89,7 +90,7 @@ namespace ZBackup
                             arcfolder = PrefixStr(fn);
                             arcfile = Path.ChangeExtension(arcfolder, "zbcp");
                         }
-                        if (!stoprequest && fn.StartsWith(arcfolder, StringComparison.OrdinalIgnoreCase))
+                        if (!stoprequest && fn.StartsWith(arcfolder + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         {
                             ilst.Add(fn);
                             rem++;
@@ -159,7 +160,16 @@ namespace ZBackup
         public static long ExecuteZipList(string filename, string[] list) {
             string target = Path.ChangeExtension(filename, "txt");
             File.WriteAllLines(target, list, Encoding.Default);
-            XCmp.ExecuteSilent(String.Format("a \"{0}\" \"@{1}\" -mx1 -y", filename, target), true);
+            using (Process p = XCmp.ExecuteSilent(String.Format("a \"{0}\" \"@{1}\" -mx1 -y", filename, target), true))
+            {
+                if (p.ExitCode != 0)
+                {
+                    // The files stay in their folder, which DoCompress then keeps.
+                    XBcp.Log(String.Format("**** 7zr failed ({0}) on {1} ****\r\n", p.ExitCode, filename));
+                    Environment.ExitCode = 1;
+                    return -1;
+                }
+            }
             foreach (string s in list)
                 File.Delete(s);
             File.Delete(target);
@@ -168,6 +178,7 @@ namespace ZBackup
 
         static string akey;
         static string accname;
+        static bool autodeleted = false;
 
         public static void SetAzureAccount(string name, string key)
         {
@@ -189,8 +200,8 @@ namespace ZBackup
                    else
                        return;
                 }
-                CopyToStorage(arcfile);
-                File.Delete(arcfile);
+                if (CopyToStorage(arcfile))
+                    File.Delete(arcfile);
             }
         }
 
@@ -232,17 +243,20 @@ namespace ZBackup
             credentials = new Microsoft.WindowsAzure.StorageCredentialsAccountAndKey(accname, akey);
             Microsoft.WindowsAzure.StorageClient.CloudBlobClient cloudblob;
             cloudblob = new Microsoft.WindowsAzure.StorageClient.CloudBlobClient(
-                string.Format("http://{0}.blob.core.windows.net", accname), credentials);
+                string.Format("https://{0}.blob.core.windows.net", accname), credentials);
             Microsoft.WindowsAzure.StorageClient.CloudBlobContainer container;
             container = cloudblob.GetContainerReference(containername);
             if (container.CreateIfNotExist())
             {
                 Microsoft.WindowsAzure.StorageClient.BlobContainerPermissions perms = new Microsoft.WindowsAzure.StorageClient.BlobContainerPermissions();
-                perms.PublicAccess = Microsoft.WindowsAzure.StorageClient.BlobContainerPublicAccessType.Blob;
+                perms.PublicAccess = Microsoft.WindowsAzure.StorageClient.BlobContainerPublicAccessType.Off;
                 container.SetPermissions(perms);
             }
 
-            DeleteMaskedBlobs(container, ".auto.");
+            // Older automatic backups go before the first upload of a run, so this run's archives all stay.
+            if (!autodeleted)
+                DeleteMaskedBlobs(container, ".auto.");
+            autodeleted = true;
 
             SendFile(container, filename, dname);
             SendFile(container, Path.ChangeExtension(filename, "log"), dname.Replace("zbcp", "log"));
@@ -257,16 +271,19 @@ namespace ZBackup
             }
         }
 
-        static void CopyToStorage(string filename)
+        static bool CopyToStorage(string filename)
         {
             try
             {
                 string dname = RandomBUName(filename);
                 DoUpload("newback", filename, dname);
+                return true;
             }
             catch (Exception e)
             {
                 File.AppendAllText("azure.log", "Exception: " + e.Message);
+                Environment.ExitCode = 1;
+                return false;
             }
         }
 

@@ -16,7 +16,7 @@ namespace Microsoft.WindowsAzure
 
 namespace Microsoft.WindowsAzure.StorageClient
 {
-    public enum BlobContainerPublicAccessType { Blob }
+    public enum BlobContainerPublicAccessType { Off }
 
     public class BlobContainerPermissions
     {

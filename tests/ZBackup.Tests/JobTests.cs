@@ -171,6 +171,12 @@ DELETE FROM CUST WHERE ID = 2
             string log = File.ReadAllText(Path.ChangeExtension(file, "log"));
             Assert.Contains("Exporting 'ORD'", log);
             Assert.Contains("completed in", log);
+
+            // When 7-Zip fails, the run fails and the table files stay in the folder.
+            string locked = Path.Combine(dir, "locked.zbcp");
+            Directory.CreateDirectory(locked);
+            Assert.Equal(1, Run(Job("OUT", server + ";exp;sa;x", "FILE=" + locked)));
+            Assert.True(File.Exists(Path.Combine(dir, "locked.tmp", "ORD.BCP")));
         }
 
         [Fact]
@@ -339,6 +345,12 @@ DELETE FROM CUST WHERE ID = 2
             Assert.Matches(@"^up\.\d{10}\.auto\.[A-Z]{10}\.log$", blobs[0]);
             Assert.Matches(@"^up\.\d{10}\.auto\.[A-Z]{10}\.zbcp$", blobs[1]);
             Assert.Contains("_SCHEMA.SQL", Exec("7zr", "l \"" + Path.Combine(store, blobs[1]) + "\""));
+
+            // An upload that fails keeps the archive and fails the run.
+            Directory.Delete(Path.Combine(dir, "store"), true);
+            File.WriteAllText(Path.Combine(dir, "store"), "");
+            Assert.Equal(1, Run(Job("OUT", server + ";up;sa;x", "FILE=" + file), "-upload", "acct", "key"));
+            Assert.True(File.Exists(file));
         }
 
         [Fact]
