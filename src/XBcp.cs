@@ -491,6 +491,8 @@ order by id, idx";
       CreateTables(destconn);
 
       List<string> lst = XScript.ExportList(tables);
+      if (lst == null)
+        lst = tables;
       for (int i=0; i<XScript.threadcount; i++) {
         Thread t = new Thread(CopyThread);
         threads.Add(t);
@@ -638,7 +640,7 @@ order by id, idx";
     /// name-length byte.
     /// </summary>
     public void DeCompress() { //use filesdir, decompress it and import all
-      byte[] pre = new byte[64];
+      byte[] pre = new byte[255 + sizeof(Int32)];
       byte[] buf = new byte[4096];
       Encoding enc = Encoding.GetEncoding(1253);
       using (gzFile = File.OpenRead(filename)) {
@@ -647,9 +649,10 @@ order by id, idx";
             int preln = Compress.ReadByte();
             if (preln < 0)
               break;
-            // Name and length are read in one call, so the length always starts at offset preln in
-            // pre.
-            Compress.Read(pre, 0, preln+sizeof(Int32));
+            // Name and length are read until pre holds both (a read may return fewer bytes), so the
+            // length always starts at offset preln in pre.
+            for (int got = 0, n = 1; got < preln+sizeof(Int32) && n > 0; got += n)
+              n = Compress.Read(pre, got, preln+sizeof(Int32)-got);
             string fname = enc.GetString(pre, 0, preln);
             int len = BitConverter.ToInt32(pre, preln);  // always after name
             string hername = GetFileName(fname);
@@ -706,7 +709,8 @@ order by id, idx";
       
       foreach (var s in Directory.GetDirectories(filesdir))
         Directory.Delete(s);
-      Directory.Delete(filesdir);
+      if (!keepfiles)
+        Directory.Delete(filesdir);
       odbc.Done();
     }
 
@@ -730,11 +734,13 @@ order by id, idx";
         this.unzip = XCmp.Unzip(filename, filesdir, false);
         this.filesdir = filesdir;
         // The constructor blocks until _SCHEMA.SQL appears, so tables exist before any data file
-        // is picked.
-        while (!schemafound) {
+        // is picked; an unzip that ends without it fails the import.
+        while (!schemafound && !terminated) {
           Thread.Sleep(50);
           RefreshFiles();
         }
+        if (!schemafound)
+          throw new Exception("No _SCHEMA.SQL in " + filename);
       }
 
       bool RefreshFiles() {
@@ -784,8 +790,10 @@ order by id, idx";
       ODBCProcs odbc = CreateODBC(odbcstr);
       while (true) {
         string s = filepick.Pick();
-        if (s == null)
+        if (s == null) {
+          odbc.Done();
           return;
+        }
         // Empty files are skipped but still deleted unless files are kept.
         if (new FileInfo(s).Length > 0) {
           string tablename = Path.GetFileNameWithoutExtension(s).ToUpper();

@@ -188,6 +188,14 @@ DELETE FROM CUST WHERE ID = 2
             Sql("imp", "CREATE TABLE OTHER (ID int)");
             Assert.Equal(0, Run(Job("IN", server + ";imp;sa;x", "FILE=" + file)));
             Assert.ThrowsAny<SqlException>(() => Rows("imp", "SELECT * FROM OTHER"));
+
+            // From a .tmp folder the extracted files are kept; an archive 7-Zip cannot read fails and leaves the database.
+            File.Copy(file, Path.Combine(dir, "keep.zbcp"));
+            Assert.Equal(0, Run(Job("IN", server + ";imp;sa;x", "FILE=" + Path.Combine(dir, "keep.tmp"))));
+            Assert.True(File.Exists(Path.Combine(dir, "keep.tmp", "ORD.BCP")));
+            File.WriteAllText(Path.Combine(dir, "junk.zbcp"), "junk");
+            Assert.Equal(1, Run(Job("IN", server + ";imp;sa;x", "FILE=" + Path.Combine(dir, "junk.zbcp"))));
+
             SameData("impsrc", "imp");
             Assert.Equal(Schema("impsrc"), Schema("imp"));
         }
@@ -196,6 +204,9 @@ DELETE FROM CUST WHERE ID = 2
         public void ImportXbcpReadsTheDeflateStream()
         {
             Seed("xsrc");
+            // An entry name longer than 60 bytes.
+            string lng = new string('L', 70);
+            Sql("xsrc", "CREATE TABLE " + lng + " (ID int)\nINSERT INTO " + lng + " VALUES (7)");
             string files = Path.Combine(dir, "x");
             Extract(Export("xsrc"), files);
             string file = Xbcp("xsrc", Directory.GetFiles(files).OrderBy(f => f.Contains("_SCHEMA") ? 0 : 1)
@@ -203,6 +214,7 @@ DELETE FROM CUST WHERE ID = 2
             NewDb("x");
             Assert.Equal(0, Run(Job("IN", server + ";x;sa;x", "FILE=" + file)));
             SameData("xsrc", "x");
+            Assert.Equal(new[] { "7" }, Rows("x", "SELECT * FROM " + lng));
             Assert.Equal(Schema("xsrc"), Schema("x"));
 
             // An entry whose name leads out of the files folder is refused before anything is written.
