@@ -33,6 +33,10 @@ select b.object_id id, b.column_id idx,
      when 165 then '('+(CASE b.max_length WHEN -1 THEN 'max' ELSE CONVERT(VARCHAR(6), b.max_length) END) COLLATE DATABASE_DEFAULT+')'   
      when 231 then '('+(CASE b.max_length WHEN -1 THEN 'max' ELSE CONVERT(VARCHAR(6), b.max_length/2) END) COLLATE DATABASE_DEFAULT+')'   
      when 239 then '('+(CASE b.max_length WHEN -1 THEN 'max' ELSE CONVERT(VARCHAR(6), b.max_length/2) END) COLLATE DATABASE_DEFAULT+')'         
+     when 175 then '('+CONVERT(VARCHAR(6), b.max_length) COLLATE DATABASE_DEFAULT+'){1}
+     when 173 then '('+CONVERT(VARCHAR(6), b.max_length) COLLATE DATABASE_DEFAULT+')'
+     when 106 then '('+CONVERT(VARCHAR(6), b.precision)+','+CONVERT(VARCHAR(6), b.scale) COLLATE DATABASE_DEFAULT+')'
+     when 108 then '('+CONVERT(VARCHAR(6), b.precision)+','+CONVERT(VARCHAR(6), b.scale) COLLATE DATABASE_DEFAULT+')'
      else ''
    end
   )+ 
@@ -128,16 +132,18 @@ ORDER BY tname, name, cc.ORDINAL_POSITION";
 
             using (SqlCommand selcmd = NewCommand(string.Format(sqgetidx, sqfilter), con))
             {
-                string lastcol = "";
+                string lastcol = "", lasttable = "";
                 using (SqlDataReader dr = selcmd.ExecuteReader())
                 {
                     while (dr.Read())
                     {
-                        if (dr.GetString(0) != lastname)
+                        // An index name may be used again on the next table, so both names start a new one.
+                        if (dr.GetString(0) != lastname || dr.GetString(1) != lasttable)
                         {
                             if (sqlcmd != "") bscript[m].AppendLine(sqlcmd + namecols.Append(')').Append(lastcol));
                             lastcol = "";
                             lastname = dr.GetString(0);
+                            lasttable = dr.GetString(1);
                             namecols.Clear();
                             
                             if (dr.GetBoolean(2))
@@ -152,7 +158,7 @@ ORDER BY tname, name, cc.ORDINAL_POSITION";
                             }
                             else
                             {
-                                sqlcmd = @"CREATE INDEX [{1}] ON [{0}] ";
+                                sqlcmd = dr.GetBoolean(4) ? @"CREATE UNIQUE INDEX [{1}] ON [{0}] " : @"CREATE INDEX [{1}] ON [{0}] ";
                                 if (dr.GetBoolean(6)) lastcol = " WHERE " + dr.GetString(7);
                                 m = 2;
                             }
@@ -172,6 +178,9 @@ ORDER BY tname, name, cc.ORDINAL_POSITION";
                 {
                     while (dr.Read())
                     {
+                        // A key that references a unique index, not a key constraint, has no referenced
+                        // table or columns here and cannot be scripted.
+                        if (dr.IsDBNull(4)) continue;
 
                         if (dr.GetString(0) != lastname)
                         {

@@ -24,7 +24,7 @@ namespace SqlServer
 	class Col
 	{
 		public string name, type, def, coll;
-		public int len;
+		public int len, scale;
 		public bool nul = true, ident;
 
 		// i int, l bigint, b bit, s nvarchar(4000), m nvarchar(max): how a value goes on the wire.
@@ -161,7 +161,7 @@ namespace SqlServer
 			}
 			else if (l.Contains("referential_constraints"))
 				Out("ssssss", from t in Tabs() from k in t.cons.Where(x => x.kind == 'F').OrderBy(x => x.name, ci) from j in Enumerable.Range(0, k.cols.Count)
-					select new object[] { k.name, k.cascade ? "CASCADE" : "NO ACTION", t.name, k.cols[j], k.rt, k.rcols[j] });
+					let ix = ByIndex(k) select new object[] { k.name, k.cascade ? "CASCADE" : "NO ACTION", t.name, k.cols[j], ix ? null : k.rt, ix ? null : k.rcols[j] });
 			else if (l.Contains("sql_modules"))
 			{
 				if (l.Contains("with objs"))
@@ -177,7 +177,7 @@ namespace SqlServer
 					select new object[] { k.name, t.name, k.kind == 'P', k.kind == 'U', k.uniq, n, k.filter != null, k.filter });
 			else if (l.Contains("sys.types"))
 				Out("iis", D.tabs.Where(t => Sys(t.name)).SelectMany(t => new[] { new object[] { t.id, 0, "[" + t.name + "]" } }
-					.Concat(t.cols.Select((x, k) => new object[] { t.id, k + 1, ColText(x, l.Contains("b.collation_name")) }))));
+					.Concat(t.cols.Select((x, k) => new object[] { t.id, k + 1, ColText(x, l) }))));
 			else if (l.Contains("is_primary_key is null"))
 				Out("s", from t in D.tabs where !t.cons.Any(x => x.kind == 'P') select new object[] { t.name });
 			else if (Is("CREATE") && new[] { "VIEW", "FUNCTION", "PROC", "PROCEDURE", "TRIGGER" }.Contains(T(1).s.ToUpperInvariant()))
@@ -188,17 +188,31 @@ namespace SqlServer
 						Stmt();
 		}
 
-		// A column as XSchema's sqgettables CASE builds it from sys.columns and sys.types.
-		string ColText(Col c, bool ec)
+		static readonly Dictionary<string, int> TypeIds = new Dictionary<string, int> { { "text", 35 }, { "varchar", 167 }, { "char", 175 },
+			{ "varbinary", 165 }, { "binary", 173 }, { "nvarchar", 231 }, { "nchar", 239 }, { "decimal", 106 }, { "numeric", 108 } };
+
+		// A column as XSchema's sqgettables CASE (the query q) builds it from sys.columns and sys.types: a type's
+		// arm "when <user_type_id> then" adds what it names of precision and scale, length and collation.
+		string ColText(Col c, string q)
 		{
-			string e = "[" + c.name + "] " + c.type, ln = "(" + (c.len < 0 ? "max" : c.len.ToString()) + ")", co = ec ? " COLLATE " + (c.coll ?? D.coll) : "";
-			if (c.type == "text")
-				e += co;
-			else if (c.type == "varchar")
-				e += ln + co;
-			else if (c.type == "varbinary" || c.type == "nvarchar" || c.type == "nchar")
-				e += ln;
+			int id, a;
+			string e = "[" + c.name + "] " + c.type, arm = "";
+			if (TypeIds.TryGetValue(c.type, out id) && (a = q.IndexOf("when " + id + " then")) >= 0)
+				arm = q.Substring(a, q.IndexOf('\n', a) - a);
+			if (arm.Contains("b.precision"))
+				e += "(" + c.len + "," + c.scale + ")";
+			else if (arm.Contains("b.max_length"))
+				e += "(" + (c.len < 0 ? "max" : c.len.ToString()) + ")";
+			if (arm.Contains("b.collation_name"))
+				e += " COLLATE " + (c.coll ?? D.coll);
 			return e + (c.ident ? " IDENTITY(1,1)" : "") + (c.nul ? "" : " NOT NULL") + (c.def != null ? " DEFAULT " + c.def : "");
+		}
+
+		// A foreign key whose referenced columns are a unique index, not a PRIMARY KEY or UNIQUE constraint:
+		// INFORMATION_SCHEMA.KEY_COLUMN_USAGE has no row for such a key.
+		bool ByIndex(Con k)
+		{
+			return !Tab(k.rt).cons.Any(x => x.kind != 'I' && x.uniq && x.cols.Count == k.rcols.Count && !x.cols.Except(k.rcols, StringComparer.OrdinalIgnoreCase).Any());
 		}
 
 		void Out(string kinds, IEnumerable<object[]> rows)
@@ -685,12 +699,12 @@ namespace SqlServer
 			var c = new Col { name = Name(), type = Name().ToLowerInvariant() };
 			if (!Types.Contains(c.type))
 				throw new SqlErr(2715, "Column, parameter, or variable #1: Cannot find data type " + c.type + ".");
-			c.len = c.type.EndsWith("char") || c.type.EndsWith("binary") ? 1 : 0;
+			c.len = c.type.EndsWith("char") || c.type.EndsWith("binary") ? 1 : c.type == "decimal" || c.type == "numeric" ? 18 : 0;
 			if (Eat("("))
 			{
 				c.len = Eat("MAX") ? -1 : int.Parse(toks[i++].s);
 				if (Eat(","))
-					i++;
+					c.scale = int.Parse(toks[i++].s);
 				Need(")");
 			}
 			while (true)

@@ -162,6 +162,8 @@ DELETE FROM CUST WHERE ID = 2
         public void ExportPacksSchemaAndEachNonEmptyTable()
         {
             Seed("exp");
+            // A foreign key that references a unique index, not a key constraint, does not stop the export.
+            Sql("exp", "CREATE TABLE T3 (A int NOT NULL)\nCREATE UNIQUE INDEX IX_T3 ON T3 (A)\nCREATE TABLE T4 (A int REFERENCES T3 (A))");
             string file = Export("exp");
             string list = Exec("7zr", "l \"" + file + "\"");
             Assert.Contains("_SCHEMA.SQL", list);
@@ -183,6 +185,7 @@ DELETE FROM CUST WHERE ID = 2
         public void ImportZbcpReplacesTheDatabase()
         {
             Seed("impsrc");
+            Sql("impsrc", "CREATE TABLE T1 (A char(3), B decimal(10,2))\nCREATE TABLE T2 (A binary(2))\nCREATE UNIQUE INDEX IX_A ON T1 (A)\nCREATE INDEX IX_A ON T2 (A)");
             string file = Export("impsrc");
             NewDb("imp");
             Sql("imp", "CREATE TABLE OTHER (ID int)");
@@ -197,7 +200,11 @@ DELETE FROM CUST WHERE ID = 2
             Assert.Equal(1, Run(Job("IN", server + ";imp;sa;x", "FILE=" + Path.Combine(dir, "junk.zbcp"))));
 
             SameData("impsrc", "imp");
-            Assert.Equal(Schema("impsrc"), Schema("imp"));
+            string schema = Schema("imp");
+            Assert.Equal(Schema("impsrc"), schema);
+            // Lengths, precision and scale, a unique index and one index name on two tables come back whole.
+            foreach (string s in new[] { "[A] char(3)", "[B] decimal(10,2)", "[A] binary(2)", "CREATE UNIQUE INDEX [IX_A] ON [T1] ([A])", "CREATE INDEX [IX_A] ON [T2] ([A])" })
+                Assert.Contains(s, schema);
         }
 
         [Fact]
