@@ -212,8 +212,11 @@ namespace SqlServer
 		// INFORMATION_SCHEMA.KEY_COLUMN_USAGE has no row for such a key.
 		bool ByIndex(Con k)
 		{
-			return !Tab(k.rt).cons.Any(x => x.kind != 'I' && x.uniq && x.cols.Count == k.rcols.Count && !x.cols.Except(k.rcols, StringComparer.OrdinalIgnoreCase).Any());
+			return !Tab(k.rt).cons.Any(x => x.kind != 'I' && IsKey(x, k.rcols));
 		}
+
+		// A unique key on just these columns, in any order: one a foreign key may reference.
+		static bool IsKey(Con x, List<string> cols) => x.uniq && x.cols.Count == cols.Count && !x.cols.Except(cols, StringComparer.OrdinalIgnoreCase).Any();
 
 		void Out(string kinds, IEnumerable<object[]> rows)
 		{
@@ -821,7 +824,7 @@ namespace SqlServer
 				var pk = rt.cons.Find(x => x.kind == 'P');
 				c.rt = rt.name;
 				c.rcols = Cols(rt, c.rcols ?? (pk != null ? pk.cols : c.cols), c, "referenced");
-				if (!rt.cons.Any(x => x.uniq && x.cols.Count == c.rcols.Count && !x.cols.Except(c.rcols, StringComparer.OrdinalIgnoreCase).Any()) || c.cols.Count != c.rcols.Count)
+				if (!rt.cons.Any(x => IsKey(x, c.rcols)) || c.cols.Count != c.rcols.Count)
 					throw new SqlErr(1776, "There are no primary or candidate keys in the referenced table '" + rt.name
 						+ "' that match the referencing column list in the foreign key '" + c.name + "'.");
 			}
