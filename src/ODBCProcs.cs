@@ -141,18 +141,18 @@ namespace ZBackup
       for (int i = 0; i < drivers.Length; i+=2) {
         // Doubled braces survive string.Format as literal braces, leaving {0}, {1} and {2} for
         // server, database and the user part.
-        string odbc17_13 = "Driver={{SQL Server Native Client###}};Server={0};Database={1};{2}";
-        string odbc18 = "Driver={{ODBC Driver ### for SQL Server}};Server={0};Database={1};{2}";
-        IntPtr k1 = LoadLibrary(drivers[i]);
-        if (k1 != IntPtr.Zero) {
+        string nativeclient = "Driver={{SQL Server Native Client###}};Server={0};Database={1};{2}";
+        string odbcdriver = "Driver={{ODBC Driver ### for SQL Server}};Server={0};Database={1};{2}";
+        IntPtr lib = LoadLibrary(drivers[i]);
+        if (lib != IntPtr.Zero) {
           // The first three pairs (indexes 0 to 4) are the ODBC Driver DLLs; the rest use the
           // Native Client name. For example "sqlncli11.dll" with " 11.0" gives "SQL Server Native
           // Client 11.0", and "sqlncli.dll" with "" gives "SQL Server Native Client".
-          if (i<6) OdbcStr = odbc18.Replace("###", drivers[i+1]); else OdbcStr = odbc17_13.Replace("###", drivers[i+1]);
-          bcp_exec = (Bcp_exec)Marshal.GetDelegateForFunctionPointer(GetProcAddress(k1, "bcp_exec"), typeof(Bcp_exec));
-          bcp_control = (Bcp_control)Marshal.GetDelegateForFunctionPointer(GetProcAddress(k1, "bcp_control"), typeof(Bcp_control));
+          if (i<6) OdbcStr = odbcdriver.Replace("###", drivers[i+1]); else OdbcStr = nativeclient.Replace("###", drivers[i+1]);
+          bcp_exec = (Bcp_exec)Marshal.GetDelegateForFunctionPointer(GetProcAddress(lib, "bcp_exec"), typeof(Bcp_exec));
+          bcp_control = (Bcp_control)Marshal.GetDelegateForFunctionPointer(GetProcAddress(lib, "bcp_control"), typeof(Bcp_control));
           // The wide entry point is bound because the delegate marshals its strings as Unicode.
-          bcp_init = (Bcp_init)Marshal.GetDelegateForFunctionPointer(GetProcAddress(k1, "bcp_initW"), typeof(Bcp_init));
+          bcp_init = (Bcp_init)Marshal.GetDelegateForFunctionPointer(GetProcAddress(lib, "bcp_initW"), typeof(Bcp_init));
           return true;
         }
       }
@@ -163,9 +163,9 @@ namespace ZBackup
       StringBuilder errorMsg = new StringBuilder(256);
       int nativeError;
       // The buffer length passed is the StringBuilder capacity, 256 here.
-      short ret_val, errorMsgLength, errorMsgMax = (short) errorMsg.Capacity;
+      short errorMsgLength, errorMsgMax = (short) errorMsg.Capacity;
       string ret = "";
-      if (isOK(ret_val = SQLError(
+      if (isOK(SQLError(
         hEnvironment,
         hDatabase,
         stmt,
@@ -182,13 +182,13 @@ namespace ZBackup
       }
       return ret;
     }
-    public string GetError1(IntPtr stmt)  {
+    public string GetDiagError(IntPtr stmt)  {
       StringBuilder sqlState = new StringBuilder(256);
       StringBuilder errorMsg = new StringBuilder(256);
       int nativeError;
-      short ret_val, errorMsgLength, errorMsgMax = (short) errorMsg.Capacity;
+      short errorMsgLength, errorMsgMax = (short) errorMsg.Capacity;
       string ret = "";
-      if (isOK(ret_val = SQLGetDiagRec(
+      if (isOK(SQLGetDiagRec(
         SQL_HANDLE_DBC,
         hDatabase,
         1,
@@ -210,15 +210,14 @@ namespace ZBackup
 
     private void driverConnect(string connstr, ushort driverCompletion) {
       StringBuilder connOut = new StringBuilder(1024);
-      string connIn = connstr;
       short len = 0;
       // A null window handle means no dialog can be shown, which fits the NOPROMPT mode used by
       // Connect.
       if (!isOK(SQLDriverConnect(
         hDatabase,
         IntPtr.Zero,
-        connIn,
-        (short)connIn.Length,
+        connstr,
+        (short)connstr.Length,
         connOut,
         1024,
         out len,
@@ -272,7 +271,7 @@ namespace ZBackup
         ret = bcp_control(hDatabase, BCPKEEPIDENTITY, (IntPtr)1);
         ret = bcp_control(hDatabase, BCPKEEPNULLS, (IntPtr)1);
         // Rows are committed in batches of 4096.
-        ret = bcp_control(hDatabase, BCPBATCH, (IntPtr)(4096 * 1));
+        ret = bcp_control(hDatabase, BCPBATCH, (IntPtr)4096);
         unsafe {
           // The placeholder gives fixed a non-null string to pin when no query is given; it is
           // never passed to the driver in that case.
@@ -280,13 +279,13 @@ namespace ZBackup
           // The pinned pointer stays valid only inside this fixed block, so bcp_exec must run here
           // while the driver may still read the query text set as the hint.
           fixed (char* hintswptr = selstmt) {
-            if (selectstmt != null) ret = bcp_control(hDatabase, BCPHINTSW, (System.IntPtr)hintswptr);
+            if (selectstmt != null) ret = bcp_control(hDatabase, BCPHINTSW, (IntPtr)hintswptr);
             ret = bcp_exec(hDatabase, out rows);
           }
         }
         // Only the result of bcp_exec decides success; failures of the bcp_control calls above are
         // overwritten.
-        LastSucceeded = ODBCProcs.isOK(ret);
+        LastSucceeded = isOK(ret);
       } else {
         LastSucceeded = false;
       }
