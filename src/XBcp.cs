@@ -26,8 +26,8 @@ namespace ZBackup {
     public object locker = new Object();
     static bool waseol = true;
     public static List<string> includedtables = null;
-    static System.IO.FileStream gzFile = null;
-    static DeflateStream Compress = null;
+    static FileStream xbcpFile = null;
+    static DeflateStream inflater = null;
     List<string> NoPrimary = null;
     Regex dboRegex = new Regex(@"([[]{0,1}dbo[\]]{0,1}\.)", RegexOptions.Multiline | RegexOptions.IgnoreCase);
     bool IsExport, IsMulti;
@@ -330,16 +330,15 @@ order by id, idx";
 
     private string ProcessItem(string aname) {
       string stmt;
-      string tblname;
-      // As in CopyThread, tblname receives the file path and aname the table name.
-      string tablename = ExtractNames(aname, out tblname, out aname, out stmt);
+      string datafile;
+      string tablename = ExtractNames(aname, out datafile, out aname, out stmt);
       string msg = "";
       if (aname.Equals("CSTINFO", StringComparison.OrdinalIgnoreCase))
         HasCstInfo = true;
       // With a table filter set, tables not in it (compared lower-case) are skipped; schema items
       // starting with '_' always run.
       if (aname[0] != '_' && Backup.Tables != null && Backup.Tables.IndexOf(aname.ToLower()) < 0)
-        return tblname;
+        return datafile;
 
       Log(string.Format("{0} '{1}'", IsExport ? "Exporting" : "Importing", tablename));
       int r = 0;
@@ -354,7 +353,7 @@ order by id, idx";
             CreateTables(connstr);
         }
       } else {
-        r = odbc.DoBcp(aname, tblname, IsExport, stmt);
+        r = odbc.DoBcp(aname, datafile, IsExport, stmt);
         msg = String.Format(" ({0} rows)", r);
         if (!odbc.LastSucceeded) {
           msg += " **** ERRORS RETURNED **** " + odbc.GetError(IntPtr.Zero);
@@ -362,7 +361,7 @@ order by id, idx";
         }
       }
       Log(string.Format(" completed in {0} msecs{1}.\r\n", GetElapsed(), msg));
-      return tblname;
+      return datafile;
     }
     
     static int starttime;
@@ -419,9 +418,8 @@ order by id, idx";
       return true;
     }
 
-    public static void loadincluded (string filename) {
-      includedtables = new List<string>();
-      includedtables = filename.Split(',').ToList();
+    public static void loadincluded (string tablelist) {
+      includedtables = tablelist.Split(',').ToList();
     }
 
     int currtable = 0;
@@ -436,21 +434,20 @@ order by id, idx";
       while ((i = Interlocked.Increment(ref currtable)) <= tables.Count) {
         string tname = tables[i-1];
         string stmt;
-        string tblname;
-        // The out order puts the file path into tblname and the table name into tname.
-        string tablename = ExtractNames(tname, out tblname, out tname, out stmt);
+        string datafile;
+        string tablename = ExtractNames(tname, out datafile, out tname, out stmt);
         if (includetable(tname)) {
-        int r=odbc.DoBcp(tname, tblname, true, stmt);
+        int r=odbc.DoBcp(tname, datafile, true, stmt);
 
         int r1 = 0;
         // Import runs only when rows were exported; an empty table logs 0 imported.
         if (r > 0)
-          r1 = odbc1.DoBcp(tname, tblname, false, null);
+          r1 = odbc1.DoBcp(tname, datafile, false, null);
         // A row-count mismatch is flagged with asterisks in the log.
         string s = string.Format("Table '{0}' {3}exported {1} rows imported {2} rows\r\n", new object[]{ tablename, r, r1, r==r1 ? "" : "******* "});
           Log(s);
         try {
-          File.Delete(tblname);
+          File.Delete(datafile);
         } catch {}
         }
       }
@@ -643,29 +640,29 @@ order by id, idx";
       byte[] pre = new byte[255 + sizeof(Int32)];
       byte[] buf = new byte[4096];
       Encoding enc = Encoding.GetEncoding(1253);
-      using (gzFile = File.OpenRead(filename)) {
-        using (Compress = new DeflateStream(gzFile, CompressionMode.Decompress)) {
+      using (xbcpFile = File.OpenRead(filename)) {
+        using (inflater = new DeflateStream(xbcpFile, CompressionMode.Decompress)) {
           while (true) {
-            int preln = Compress.ReadByte();
+            int preln = inflater.ReadByte();
             if (preln < 0)
               break;
             // Name and length are read until pre holds both (a read may return fewer bytes), so the
             // length always starts at offset preln in pre.
             for (int got = 0, n = 1; got < preln+sizeof(Int32) && n > 0; got += n)
-              n = Compress.Read(pre, got, preln+sizeof(Int32)-got);
+              n = inflater.Read(pre, got, preln+sizeof(Int32)-got);
             string fname = enc.GetString(pre, 0, preln);
             int len = BitConverter.ToInt32(pre, preln);  // always after name
-            string hername = GetFileName(fname);
+            string entryfile = GetFileName(fname);
             // Rejects entry names that resolve outside filesdir, such as ones holding "..\",
             // before any file is created.
-            if (!IsInFilesDir(hername))
+            if (!IsInFilesDir(entryfile))
               throw new InvalidDataException(string.Format("Invalid entry name '{0}' in archive", fname));
-            using (FileStream f = File.Create(hername)) {
+            using (FileStream f = File.Create(entryfile)) {
               // Copies in chunks of at most 4096 bytes and stops early if the stream ends, so a
               // short entry leaves a short file rather than looping.
               while (len > 0) {
                 int xlen = len>4096 ? 4096 : len;
-                int got = Compress.Read(buf, 0, xlen);
+                int got = inflater.Read(buf, 0, xlen);
                 if (got <= 0)
                   break;
                 f.Write(buf, 0, got);
@@ -675,7 +672,7 @@ order by id, idx";
             // Each entry is imported as soon as it is written and then deleted, so at most one
             // extracted file sits on disk at a time.
             ProcessItem(fname);
-            File.Delete(hername);
+            File.Delete(entryfile);
           }
         } 
       }
