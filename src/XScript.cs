@@ -51,7 +51,7 @@ namespace ZBackup
 
         static readonly string[] stagesstr = { "PARAMS", "SQLPARAMS", "PREPARE", "EXPORT", "BEFORECON", "AFTERCON", "UNPREPARE" };
 
-        static StringBuilder[] scripts = new StringBuilder[7];
+        static StringBuilder[] scripts = new StringBuilder[stagesstr.Length];
 
 
         public static string[] SplitLines(this string s)
@@ -103,7 +103,7 @@ namespace ZBackup
 
         public static List<String> ExportList(List<string> tables)
         {
-            StringBuilder sb = scripts[3];
+            StringBuilder sb = scripts[(int)stages.Export];
             List<string> list = null;
             if (sb != null)
                 list = SplitLines(sb.ToString()).ToList();
@@ -246,8 +246,8 @@ namespace ZBackup
                 else
                 {
                     if (s[0] == '#') continue;
-                    if (action == 0) CheckParam(s);
-                    else if (action == 1) CheckSQLParam(s);
+                    if (action == (int)stages.Params) CheckParam(s);
+                    else if (action == (int)stages.SqlParams) CheckSQLParam(s);
                     else if (action > 0) scripts[action].AppendLine(s);
                 }
             }
