@@ -297,16 +297,13 @@ WHERE TYPE='C' AND CONSTRAINT_NAME=NAME";
         public static System.Data.SqlClient.SqlDataReader TryViewReader(System.Data.SqlClient.SqlCommand cmd)
         {
             cmd.CommandText = String.Format(sqfnviews0, vfilter);
-            System.Data.SqlClient.SqlDataReader dr;
             try { 
-                dr = cmd.ExecuteReader();
-                return dr;
+                return cmd.ExecuteReader();
             }
             catch {}
             cmd.CommandText = String.Format(sqfnviews1, vfilter);
             try { 
-                dr = cmd.ExecuteReader();
-                return dr;
+                return cmd.ExecuteReader();
             }
             catch {}
             cmd.CommandText = String.Format(sqfnviews, vfilter);
