@@ -103,7 +103,7 @@ namespace ZBackup
 
         public static List<String> ExportList(List<string> tables)
         {
-            StringBuilder sb = scripts[(int)stages.Export];
+            StringBuilder sb = GetScript(stages.Export);
             List<string> list = null;
             if (sb != null)
                 list = SplitLines(sb.ToString()).ToList();
