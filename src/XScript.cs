@@ -267,6 +267,8 @@ namespace ZBackup
                     string cmd;
                     if (CreateDB.Length > 20)
                         cmd = CreateDB;
+                    else if (XBcp.SrcCollation == null)
+                        cmd = "CREATE DATABASE {0}";
                     else
                         cmd = "CREATE DATABASE {0} COLLATE " + XBcp.SrcCollation;
                     cmd = string.Format(cmd, qdb);
