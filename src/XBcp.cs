@@ -225,7 +225,6 @@ order by id, idx";
     }
 
     public void CreateTables(string cstr) {
-      XScript.CheckDestination(cstr);
       schemasql = File.ReadAllText(GetFileName("_SCHEMA"), Encoding.UTF8);
       schemaofs = 0;
       // Only the first batch (tables) is run here; the remaining batches are run later by
@@ -485,6 +484,7 @@ order by id, idx";
       ExtractSchema(connstr);
       CheckPrimary();
       Log("Creating Destination Tables\r\n");
+      XScript.CheckDestination(destconn);
       CreateTables(destconn);
 
       List<string> lst = XScript.ExportList(tables);
@@ -692,6 +692,7 @@ order by id, idx";
       CheckFiles();
       odbc = new ODBCProcs();
       odbc.Init(true);
+      XScript.CheckDestination(connstr);
       odbc.Connect(this.odbcstr);
 
       // Only .xbcp and .zbcp are handled; any other extension imports nothing.

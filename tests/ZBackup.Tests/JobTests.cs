@@ -196,7 +196,8 @@ DELETE FROM CUST WHERE ID = 2
             File.Copy(file, Path.Combine(dir, "keep.zbcp"));
             Assert.Equal(0, Run(Job("IN", server + ";imp;sa;x", "FILE=" + Path.Combine(dir, "keep.tmp"))));
             Assert.True(File.Exists(Path.Combine(dir, "keep.tmp", "ORD.BCP")));
-            // CREATEDB=1 drops and creates the target again; an archive holds no collation, so the server's default is taken.
+            // CREATEDB=1 creates a target that is not there before the import connects to it; an archive holds no collation, so the server's default is taken.
+            Sql("master", "DROP DATABASE imp");
             Assert.Equal(0, Run(Job("IN", server + ";imp;sa;x", "CREATEDB=1\nFILE=" + file)));
             File.WriteAllText(Path.Combine(dir, "junk.zbcp"), "junk");
             Assert.Equal(1, Run(Job("IN", server + ";imp;sa;x", "FILE=" + Path.Combine(dir, "junk.zbcp"))));
